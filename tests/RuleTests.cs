@@ -37,6 +37,15 @@ public class RuleTests
     }
 
     [Fact]
+    public void SeasonComesFromTheSeasonsModGlobalKey()
+    {
+        Host.Engine.World(Heightmap.Biome.Meadows, "Season_Fall");
+        Assert.Equal("autumn", Plugin.GetSeason());
+        Host.Engine.World(Heightmap.Biome.Meadows);
+        Assert.Null(Plugin.GetSeason());
+    }
+
+    [Fact]
     public void PrefabFiltersRefuseTradersExcludedAndUnlistedPrefabs()
     {
         Assert.False(SeasonalPolicy.PrefabAllowed("Haldor", "Haldor", ""));
