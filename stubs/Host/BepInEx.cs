@@ -23,7 +23,7 @@ namespace BepInEx
     /// <summary>The folder the host keeps the settings files in.</summary>
     public static class Paths { public static string ConfigPath = Path.Combine(AppContext.BaseDirectory, "config"); }
 
-    public class PluginInfo { public BepInPlugin Metadata = null!; public string Location = null!; }
+    public class PluginInfo { public string Location = null!; }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -33,7 +33,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))!;
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
             Logger = new ManualLogSource(meta.Name);
         }
@@ -53,11 +53,7 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public class ConfigEntry<T>(string section, string key, string description, T value)
-    {
-        public string Section = section, Key = key, Description = description;
-        public T Value { get; set; } = value;
-    }
+    public class ConfigEntry<T>(T value) { public T Value { get; set; } = value; }
 
     /// <summary>Reads the file once; every Bind writes back all bound keys, by section.</summary>
     public class ConfigFile
@@ -77,7 +73,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var value = _read.TryGetValue(section + "\n" + key, out var text) ? Parse<T>(text, defaultValue) : defaultValue;
-            var entry = new ConfigEntry<T>(section, key, description, value);
+            var entry = new ConfigEntry<T>(value);
             _bound.Add((section, key, description, () => Format(entry.Value)));
             Save();
             return entry;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public struct TMP_CharacterInfo { public char character; public bool isVisible; public Vector3 topRight; public float xAdvance, ascender, descender; }
+    public struct TMP_CharacterInfo { public bool isVisible; public Vector3 topRight; public float xAdvance, ascender, descender; }
     public class TMP_TextInfo { public int characterCount; public TMP_CharacterInfo[] characterInfo = Array.Empty<TMP_CharacterInfo>(); }
 
     public class TMP_Text : Behaviour
@@ -22,7 +22,7 @@ namespace TMPro
             textInfo.characterCount = _text.Length;
             textInfo.characterInfo = new TMP_CharacterInfo[_text.Length];
             for (var i = 0; i < _text.Length; i++)
-                textInfo.characterInfo[i] = new() { character = _text[i], isVisible = !char.IsWhiteSpace(_text[i]), topRight = new(i * 10 + 8, 10, 0), xAdvance = i * 10 + 10, ascender = 10, descender = -3 };
+                textInfo.characterInfo[i] = new() { isVisible = !char.IsWhiteSpace(_text[i]), topRight = new(i * 10 + 8, 10, 0), xAdvance = i * 10 + 10, ascender = 10, descender = -3 };
             havePropertiesChanged = false;
             OnPreRenderText?.Invoke(textInfo);
         }

@@ -110,9 +110,8 @@ namespace UnityEngine
     public class Texture : Object { public int width, height; public FilterMode filterMode; public TextureWrapMode wrapMode; }
     public class Texture2D : Texture
     {
-        public readonly bool mipChain, linear;
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) { this.width = width; this.height = height; this.mipChain = mipChain; this.linear = linear; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) { this.width = width; this.height = height; }
     }
     public static class ImageConversion
     {
@@ -128,8 +127,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture = null!;
-        public Rect rect;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture };
     }
 
     public class Material : Object
