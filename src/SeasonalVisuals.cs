@@ -64,7 +64,7 @@ internal sealed class SeasonalVisuals
         try
         {
             float[]? color=null;Texture2D? texture=null;
-            if(slot.IsColor?(color=VisualFiles.ReadEditedColor(path,slot.VanillaHash))==null:(texture=Texture(path,file,slot))==null)return false;
+            if(slot.IsColor?(color=VisualFiles.ReadEditedColor(path,slot.VanillaHash))==null:(texture=LoadTexture(path,file,slot))==null)return false;
             var material=FindMaterial(creature,slot);
             if(material==null)_plugin.VisualWarning($"Seasonal visuals: no material '{slot.Material}' at {slot.RendererPath}[{slot.Slot}] on {slot.Prefab}");
             else if(color!=null)material.SetColor(slot.Property,new Color(color[0],color[1],color[2],color[3]));
@@ -74,7 +74,7 @@ internal sealed class SeasonalVisuals
         return true;
     }
 
-    private Texture2D? Texture(string path,string file,VisualSlot slot)
+    private Texture2D? LoadTexture(string path,string file,VisualSlot slot)
     {
         var key=path+(slot.Linear?"|linear":"");
         if(_textures.TryGetValue(key,out var texture))return texture;
