@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Rendering;
@@ -28,7 +29,7 @@ internal static class SeasonalDefaults {
  internal static string FallbackModifier(string season){switch(season){case"winter":return"Big";case"spring":return"Fast";case"summer":return"ResistFire";case"autumn":return"Alert";default:return null;}}
  internal static Dictionary<string,float> ForSeason(string season){
   // Every category starts at zero, so an unknown season yields all zeros.
-  var v=System.Linq.Enumerable.ToDictionary(SeasonalPolicy.Categories.Keys,n=>n,n=>0f);
+  var v=SeasonalPolicy.Categories.Keys.ToDictionary(n=>n,n=>0f);
   switch(season){case"winter":v["Frost"]=95f;v["ResistFrost"]=25f;v["Big"]=25f;v["StaminaDrain"]=15f;v["ResistPierce"]=v["ResistSlash"]=v["ResistBlunt"]=10f;v["EitrDrain"]=5f;break;
   case"spring":v["Poison"]=65f;v["ElementalChaos"]=25f;v["PoisonNova"]=20f;v["ResistPoison"]=15f;v["Fast"]=20f;v["Evolving"]=10f;v["Splitter"]=5f;break;
   case"summer":v["Fire"]=70f;v["FireNova"]=20f;v["ResistFire"]=20f;v["Lightning"]=15f;v["Fast"]=15f;v["Brutal"]=10f;v["Big"]=10f;break;
