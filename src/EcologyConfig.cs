@@ -42,8 +42,7 @@ internal sealed class EcologyConfig
         // The list is read only here, so [Prefab.Name] sections exist only for names present at
         // startup.
         var rawList = config.Bind("Ecology", "PrefabProfiles", "", "Optional comma-separated exact prefab names. Restart after editing this list; configure the generated [Prefab.Name] sections. Unlisted creatures use built-in or Neutral affinity.");
-        string value = rawList.Value;
-        foreach (string prefab in value.Split(',').Select(n => n.Trim()).Where(n => n.Length > 0))
+        foreach (string prefab in rawList.Value.Split(',').Select(n => n.Trim()).Where(n => n.Length > 0))
         {
             // Only letters, digits, '_', '-' and '.' are allowed. Duplicates are matched ignoring
             // case because of the dictionary's comparer. A rejected entry gets no sections, and
